@@ -270,6 +270,7 @@ internal static class Program
 
     /// <summary>
     /// The installer runs elevated through the shell; the runas verb requires UseShellExecute.
+    /// Only Windows knows that verb, so elsewhere the installer is started plainly.
     /// </summary>
     private static Process StartInstaller(string installerPath)
     {
@@ -278,7 +279,7 @@ internal static class Program
             FileName = installerPath,
             Arguments = InstallerArguments,
             UseShellExecute = true,
-            Verb = "runas",
+            Verb = OperatingSystem.IsWindows() ? "runas" : string.Empty,
             WorkingDirectory = Path.GetDirectoryName(installerPath) ?? AppDomain.CurrentDomain.BaseDirectory,
             WindowStyle = ProcessWindowStyle.Hidden
         };
