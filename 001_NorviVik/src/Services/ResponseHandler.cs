@@ -321,10 +321,10 @@ namespace NorviVik.Services
                     // Only button 1 counts as "yes"; buttons 2 and 3 are both sent as false.
                     var answerAsBoolean = selectedButton == 1;
                     answerResponse = await _clockingService.SubmitQuestionAnswerAsync(
-                        isotemplate: response.UidIsotemplate ?? string.Empty,
+                        uidIsotemplate: response.UidIsotemplate ?? string.Empty,
                         questionText: question.QuestionText,
-                        answer: answerAsBoolean,
-                        isClockInAction: isClockIn);
+                        responseValue: answerAsBoolean,
+                        isClockIn: isClockIn);
                 }
 
                 await _logger.InfoAsync("ResponseHandler", "Processing server response to answer...");
