@@ -34,6 +34,8 @@ namespace NorviVik.Views
         {
             InitializeComponent();
             _logger = LoggerService.Instance;
+            LanguageService.LanguageChanged += (_, _) => ApplyLanguage();
+            ApplyLanguage();
             // Each lambda rewrites the sender to this view but passes the sidebar's event args
             // through unchanged.
             SidebarControl.NavigationRequested += (s, e) => NavigationRequested?.Invoke(this, e);

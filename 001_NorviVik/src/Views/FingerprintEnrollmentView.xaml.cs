@@ -30,6 +30,8 @@ public partial class FingerprintEnrollmentView : UserControl
         InitializeComponent();
         LoadCompanyLogo();
         LoadFingerprintIcon();
+        NorviVik.Services.LanguageService.LanguageChanged += (_, _) => ApplyLanguage();
+        ApplyLanguage();
 
         // Start pulsing animation on load
         Loaded += OnViewLoaded;
