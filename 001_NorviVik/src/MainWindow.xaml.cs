@@ -25,6 +25,11 @@ namespace NorviVik
         private readonly AccessGrantedView _accessGrantedView = new();
         private readonly AccessDeniedView _accessDeniedView = new();
         private readonly QuestionResponseView _questionResponseView = new();
+        private readonly AdminPanelView _adminPanelView = new();
+        private readonly AdminSidebarControl _dashboardSidebar = new();
+        private readonly Grid _dashboardLayout = new();
+        private readonly ApiConfigurationView _apiConfigurationView = new();
+        private readonly FingerprintEnrollmentView _enrollmentView = new();
         private readonly DispatcherTimer _deviceSyncTimer = new() { Interval = DeviceSyncInterval };
         private readonly DispatcherTimer _scannerCheckTimer = new() { Interval = ScannerCheckInterval };
         private readonly DispatcherTimer _resultOverlayTimer = new() { Interval = ResultOverlayDuration };
@@ -40,6 +45,9 @@ namespace NorviVik
         private bool _isSyncing;
         private bool _closeAuthorized;
         private bool _restoreDesktopOnClose;
+        private AdminSession? _adminSession;
+        private CancellationTokenSource? _enrollmentCts;
+        private AppUpdateService.VersionCheckInfo? _latestVersion;
 
         public MainWindow()
         {
@@ -48,6 +56,47 @@ namespace NorviVik
             _startupView.ClockInRequested += (_, _) => OnClockRequested(true);
             _startupView.ClockOutRequested += (_, _) => OnClockRequested(false);
             _startupView.ScannerReconnectRequested += async (_, _) => await ReconnectScannerAsync();
+            _startupView.AdminAccessRequested += (_, _) => OpenAdmin();
+            _startupView.TimeZoneSetupRequested += (_, _) => OpenWindowsSettings("control.exe", "timedate.cpl,,1");
+            _startupView.NativeWifiSetupRequested += (_, _) => OpenWindowsSettings("ms-settings:network-wifi", string.Empty);
+
+            // Dashboard: the sidebar beside the admin panel.
+            _dashboardLayout.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            _dashboardLayout.ColumnDefinitions.Add(new ColumnDefinition());
+            Grid.SetColumn(_adminPanelView, 1);
+            _dashboardLayout.Children.Add(_dashboardSidebar);
+            _dashboardLayout.Children.Add(_adminPanelView);
+            _dashboardSidebar.SetCurrentPage(AdminPage.Dashboard);
+
+            _adminPanelView.ExitRequested += (_, _) => ExitAdmin();
+            _adminPanelView.ResetAppRequested += (_, _) => ResetApp();
+            _adminPanelView.SetTimeZoneRequested += (_, _) => OpenWindowsSettings("control.exe", "timedate.cpl,,1");
+            _adminPanelView.UserActivity += (_, _) => _adminSession?.RefreshSession();
+            _adminPanelView.UpdateRequested += async (_, _) => await RunRequestedUpdateAsync();
+            _adminPanelView.StartCaptureRequested += AdminPanelView_StartCaptureRequested;
+
+            _dashboardSidebar.NavigationRequested += (_, e) => ShowAdminPage(e.RequestedPage);
+            _dashboardSidebar.ExitRequested += (_, _) => ExitAdmin();
+            _dashboardSidebar.ResetAppRequested += (_, _) => ResetApp();
+            _dashboardSidebar.SetTimeZoneRequested += (_, _) => OpenWindowsSettings("control.exe", "timedate.cpl,,1");
+            _dashboardSidebar.UserActivity += (_, _) => _adminSession?.RefreshSession();
+
+            _apiConfigurationView.NavigationRequested += (_, e) => ShowAdminPage(e.RequestedPage);
+            _apiConfigurationView.ExitRequested += (_, _) => ExitAdmin();
+            _apiConfigurationView.ResetAppRequested += (_, _) => ResetApp();
+            _apiConfigurationView.SetTimeZoneRequested += (_, _) => OpenWindowsSettings("control.exe", "timedate.cpl,,1");
+            _apiConfigurationView.UserActivity += (_, _) => _adminSession?.RefreshSession();
+            _apiConfigurationView.ConfigurationSaved += (_, _) =>
+            {
+                _clockingService?.RefreshConfiguration();
+                _adminService?.RefreshConfiguration();
+            };
+
+            _enrollmentView.CancelRequested += (_, _) =>
+            {
+                _enrollmentCts?.Cancel();
+                ShowAdminPage(AdminPage.Dashboard);
+            };
 
             _deviceSyncTimer.Tick += async (_, _) => await RefreshSchedulesAsync();
             _scannerCheckTimer.Tick += async (_, _) => await CheckScannerAsync();
@@ -74,9 +123,9 @@ namespace NorviVik
             }
         }
 
-        private void ShowView(UserControl view)
+        private void ShowView(FrameworkElement view, string? name = null)
         {
-            string viewName = view.GetType().Name;
+            string viewName = name ?? view.GetType().Name;
             _ = _logger.LogNavigationAsync(_currentViewName, viewName);
             _currentViewName = viewName;
             MainContentArea.Content = view;
@@ -139,6 +188,29 @@ namespace NorviVik
 
             _deviceSyncTimer.Start();
             _scannerCheckTimer.Start();
+
+            // The updater's result from the last handoff is reported once, as the pending command
+            // result.
+            if (AppUpdateService.TryReadCompletedUpdateResult(out UpdateHandoffResult? updateResult, out string? resultPath, out _) &&
+                updateResult != null)
+            {
+                AppUpdateService.TryDeleteCompletedUpdateResult(resultPath, out _);
+                await SendCommandResultAsync(updateResult.CommandName, updateResult.Status, updateResult.Message, updateResult.CompletedAtUtc);
+            }
+
+            await RefreshVersionStatusAsync();
+            if (_config != null && _latestVersion is { ForceUpdate: true } latest &&
+                AppUpdateService.IsVersionNewerThan(_config.AppVersion, latest.Version))
+            {
+                string message = string.IsNullOrWhiteSpace(latest.ForceUpdateMessage)
+                    ? $"Updating to version {latest.Version}"
+                    : latest.ForceUpdateMessage;
+                string? failure = await InstallUpdateAsync(latest.InstallerUrl, stage => ShowUpdateProgress(message, stage));
+                if (failure != null)
+                {
+                    ShowResult("error", message, failure);
+                }
+            }
         }
 
         private void StopClocking()
@@ -149,6 +221,9 @@ namespace NorviVik
             _fingerprintService?.Dispose();
             _clockingService?.Dispose();
             _adminService?.Dispose();
+            _fingerprintService = null;
+            _clockingService = null;
+            _adminService = null;
         }
 
         /// <summary>
@@ -191,6 +266,14 @@ namespace NorviVik
                 }
 
                 _startupView.UpdateHomeMessage(response.HomeMessage ?? string.Empty);
+
+                foreach (DeviceSyncCommand command in response.Commands ?? new List<DeviceSyncCommand>())
+                {
+                    if (await RunDeviceCommandAsync(command))
+                    {
+                        break;
+                    }
+                }
             }
             finally
             {
@@ -304,6 +387,294 @@ namespace NorviVik
             _startupView.ShowResultOverlay(status, message, detail);
             _resultOverlayTimer.Stop();
             _resultOverlayTimer.Start();
+        }
+
+        #endregion
+
+        #region Admin
+
+        private void OpenAdmin()
+        {
+            if (_fingerprintService == null || !PromptForClosePassword("Admin access"))
+            {
+                return;
+            }
+
+            _captureCts?.Cancel();
+            _adminSession = new AdminSession(LanguageService.Get("Administrator"));
+            _dashboardSidebar.SetSession(_adminSession);
+            _adminPanelView.SetSession(_adminSession);
+            _apiConfigurationView.SetSession(_adminSession);
+            _ = _logger.InfoAsync("Security", "Admin session started");
+            ShowAdminPage(AdminPage.Dashboard, resetForm: true);
+        }
+
+        private async void ShowAdminPage(AdminPage page, bool resetForm = false)
+        {
+            if (_adminSession == null || _fingerprintService == null || _adminService == null)
+            {
+                return;
+            }
+
+            _adminSession.RefreshSession();
+            if (page == AdminPage.ApiConfiguration)
+            {
+                _apiConfigurationView.LoadCurrentConfiguration();
+                ShowView(_apiConfigurationView);
+                return;
+            }
+
+            _adminPanelView.Initialize(_fingerprintService, _adminService);
+            if (resetForm)
+            {
+                _adminPanelView.ResetForm();
+            }
+
+            ShowView(_dashboardLayout, nameof(AdminPanelView));
+            await RefreshVersionStatusAsync();
+        }
+
+        /// <summary>
+        /// Leaves the admin area on request or when the session expires.
+        /// </summary>
+        private async void ExitAdmin()
+        {
+            if (_adminSession == null)
+            {
+                return;
+            }
+
+            _adminSession = null;
+            _enrollmentCts?.Cancel();
+            _ = _logger.InfoAsync("Security", "Admin session ended");
+            ShowView(_startupView);
+            await RefreshSchedulesAsync();
+        }
+
+        /// <summary>
+        /// Three scans on the enrollment screen, then the enrollment request; the result is shown
+        /// on the Dashboard.
+        /// </summary>
+        private async void AdminPanelView_StartCaptureRequested(object? sender, EnrollmentStartEventArgs e)
+        {
+            if (_fingerprintService == null || _adminService == null)
+            {
+                return;
+            }
+
+            var enrollmentCts = new CancellationTokenSource();
+            _enrollmentCts = enrollmentCts;
+            _enrollmentView.ResetAllState();
+            ShowView(_enrollmentView);
+
+            var scans = new List<FingerprintCaptureResult>();
+            for (int scanNumber = 1; scanNumber <= 3; scanNumber++)
+            {
+                _enrollmentView.PrepareForScan(scanNumber);
+                FingerprintCaptureResult scan = await _fingerprintService.CaptureFingerprintAsync(enrollmentCts.Token);
+                if (scan.IsCancelled || enrollmentCts.IsCancellationRequested)
+                {
+                    return;
+                }
+
+                if (!scan.IsSuccessful || scan.TemplateData == null)
+                {
+                    ShowAdminPage(AdminPage.Dashboard);
+                    _adminPanelView.ShowMessage(scan.ErrorMessage ?? LanguageService.Get("ErrorMsgDefault"), true);
+                    return;
+                }
+
+                _adminSession?.RefreshSession();
+                _enrollmentView.ShowScanningState();
+                _enrollmentView.ShowCapturedState(scan.QualityScore);
+                _enrollmentView.MarkScanComplete(scanNumber, scan.QualityScore);
+                _adminPanelView.UpdateQualityDisplay(scan.QualityScore);
+                scans.Add(scan);
+                await Task.Delay(1500);
+            }
+
+            if (enrollmentCts.IsCancellationRequested)
+            {
+                return;
+            }
+
+            AdminOperationResult result = await _adminService.EnrollUserAsync(new UserEnrollmentData
+            {
+                UserId = e.PhoneNumber,
+                PhoneNumber = e.PhoneNumber,
+                OrganizationId = e.OrganizationId,
+                FingerprintTemplate = scans[0].TemplateData,
+                FirstTemplateQuality = scans[0].QualityScore,
+                VerificationTemplate = scans[1].TemplateData,
+                SecondTemplateQuality = scans[1].QualityScore,
+                ThirdTemplate = scans[2].TemplateData,
+                ThirdTemplateQuality = scans[2].QualityScore
+            });
+
+            ShowAdminPage(AdminPage.Dashboard);
+            _adminPanelView.ShowMessage(result.Message, !result.Success);
+        }
+
+        /// <summary>
+        /// Server settings back to their defaults, activation cleared, and the activation screen.
+        /// </summary>
+        private void ResetApp()
+        {
+            var serverConfig = ServerConfigurationModel.LoadFromFile();
+            serverConfig.ResetToDefaults();
+            serverConfig.SaveToFile();
+            new ActivationConfigurationModel().SaveToFile();
+            _ = _logger.WarningAsync("MainWindow", "Application reset: server settings restored and activation cleared");
+
+            _adminSession = null;
+            _enrollmentCts?.Cancel();
+            StopClocking();
+            ShowActivation();
+        }
+
+        private void OpenWindowsSettings(string fileName, string arguments)
+        {
+            try
+            {
+                Process.Start(new ProcessStartInfo { FileName = fileName, Arguments = arguments, UseShellExecute = true });
+            }
+            catch (Exception ex)
+            {
+                _ = _logger.ErrorAsync("MainWindow", $"Failed to open Windows settings ({fileName})", ex);
+            }
+        }
+
+        #endregion
+
+        #region Updates and device commands
+
+        private async Task RefreshVersionStatusAsync()
+        {
+            if (_config == null)
+            {
+                return;
+            }
+
+            _latestVersion = await AppUpdateService.GetLatestVersionInfoAsync(ServerConfigurationModel.LoadFromFile().BaseApiUrl);
+            bool isUpdateAvailable = _latestVersion != null &&
+                AppUpdateService.IsVersionNewerThan(_config.AppVersion, _latestVersion.Version);
+            _adminPanelView.SetVersionUpdateStatus(_config.AppVersion, _latestVersion?.Version ?? string.Empty, isUpdateAvailable);
+        }
+
+        private async Task RunRequestedUpdateAsync()
+        {
+            string? failure = string.IsNullOrWhiteSpace(_latestVersion?.InstallerUrl)
+                ? "The update server gave no installer URL."
+                : await InstallUpdateAsync(_latestVersion.InstallerUrl, stage => _adminPanelView.ShowMessage(stage, false));
+            if (failure != null)
+            {
+                _adminPanelView.ShowMessage("Update failed: " + failure, true);
+            }
+        }
+
+        /// <summary>
+        /// Downloads the installer, hands it to the updater and shuts down. Returns the failure
+        /// message, or null once the handoff has started.
+        /// </summary>
+        private async Task<string?> InstallUpdateAsync(string installerUrl, Action<string> showProgress)
+        {
+            try
+            {
+                await _logger.InfoAsync("Update", "Downloading update from " + AppUpdateService.GetSafeUrlForLogging(installerUrl));
+                var updateService = new AppUpdateService();
+                string installerPath = await updateService.DownloadInstallerAsync(installerUrl,
+                    new Progress<DownloadProgressUpdate>(p => showProgress(p.Percent.HasValue ? $"{p.Stage} ({p.Percent}%)" : p.Stage)));
+                updateService.ScheduleSilentInstallAndRestart(installerPath, Environment.ProcessPath!);
+                ShutdownForHandoff("install_update");
+                return null;
+            }
+            catch (Exception ex)
+            {
+                await _logger.ErrorAsync("Update", "Update failed", ex);
+                return ex.Message;
+            }
+        }
+
+        private void ShowUpdateProgress(string message, string stage)
+        {
+            _resultOverlayTimer.Stop();
+            _startupView.ShowResultOverlay("warning", message, stage);
+        }
+
+        /// <summary>
+        /// Runs one command from the device sync. Returns true when the kiosk is shutting down for
+        /// an updater handoff; a failure is stored and sent as the pending command result.
+        /// </summary>
+        private async Task<bool> RunDeviceCommandAsync(DeviceSyncCommand command)
+        {
+            await _logger.InfoAsync("DeviceCommand", $"Running device command: {command.Name}");
+            string? failure;
+            switch (command.Name)
+            {
+                case "install_update":
+                    string? installerUrl = command.GetString("installer_url");
+                    if (string.IsNullOrWhiteSpace(installerUrl))
+                    {
+                        await RefreshVersionStatusAsync();
+                        installerUrl = _latestVersion?.InstallerUrl;
+                    }
+
+                    failure = string.IsNullOrWhiteSpace(installerUrl)
+                        ? "No installer URL was supplied."
+                        : await InstallUpdateAsync(installerUrl, stage => ShowUpdateProgress("Updating BioGate", stage));
+                    break;
+
+                case "restart_app":
+                    try
+                    {
+                        new AppUpdateService().ScheduleApplicationRestart(Environment.ProcessPath!);
+                        ShutdownForHandoff(command.Name);
+                        failure = null;
+                    }
+                    catch (Exception ex)
+                    {
+                        failure = ex.Message;
+                    }
+
+                    break;
+
+                default:
+                    failure = $"Unknown command: {command.Name}";
+                    break;
+            }
+
+            if (failure == null)
+            {
+                return true;
+            }
+
+            await SendCommandResultAsync(command.Name, "failed", failure, DateTime.UtcNow);
+            return false;
+        }
+
+        private async Task SendCommandResultAsync(string commandName, string status, string message, DateTime completedAt)
+        {
+            var activation = ActivationConfigurationModel.LoadFromFile();
+            activation.PendingCommandResultName = commandName;
+            activation.PendingCommandResultStatus = status;
+            activation.PendingCommandResultMessage = message;
+            activation.PendingCommandResultCompletedAt = completedAt;
+            activation.SaveToFile();
+
+            if (_clockingService != null)
+            {
+                await _clockingService.SubmitPendingCommandResultAsync();
+            }
+        }
+
+        /// <summary>
+        /// An authorized shutdown: the updater takes over once this process has exited.
+        /// </summary>
+        private void ShutdownForHandoff(string commandName)
+        {
+            _logger.InfoAsync("Update", $"Shutting down for the {commandName} handoff").Wait();
+            _closeAuthorized = true;
+            Application.Current.Shutdown();
         }
 
         #endregion
