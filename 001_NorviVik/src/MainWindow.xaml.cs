@@ -57,7 +57,7 @@ namespace NorviVik
             _startupView.ClockOutRequested += (_, _) => OnClockRequested(false);
             _startupView.ScannerReconnectRequested += async (_, _) => await ReconnectScannerAsync();
             _startupView.AdminAccessRequested += (_, _) => OpenAdmin();
-            _startupView.TimeZoneSetupRequested += (_, _) => OpenWindowsSettings("control.exe", "timedate.cpl,,1");
+            _startupView.TimeZoneSetupRequested += (_, _) => OpenTimeZoneSettings();
             _startupView.NativeWifiSetupRequested += (_, _) => OpenWindowsSettings("ms-settings:network-wifi", string.Empty);
 
             // Dashboard: the sidebar beside the admin panel.
@@ -70,7 +70,7 @@ namespace NorviVik
 
             _adminPanelView.ExitRequested += (_, _) => ExitAdmin();
             _adminPanelView.ResetAppRequested += (_, _) => ResetApp();
-            _adminPanelView.SetTimeZoneRequested += (_, _) => OpenWindowsSettings("control.exe", "timedate.cpl,,1");
+            _adminPanelView.SetTimeZoneRequested += (_, _) => OpenTimeZoneSettings();
             _adminPanelView.UserActivity += (_, _) => _adminSession?.RefreshSession();
             _adminPanelView.UpdateRequested += async (_, _) => await RunRequestedUpdateAsync();
             _adminPanelView.StartCaptureRequested += AdminPanelView_StartCaptureRequested;
@@ -78,13 +78,13 @@ namespace NorviVik
             _dashboardSidebar.NavigationRequested += (_, e) => ShowAdminPage(e.RequestedPage);
             _dashboardSidebar.ExitRequested += (_, _) => ExitAdmin();
             _dashboardSidebar.ResetAppRequested += (_, _) => ResetApp();
-            _dashboardSidebar.SetTimeZoneRequested += (_, _) => OpenWindowsSettings("control.exe", "timedate.cpl,,1");
+            _dashboardSidebar.SetTimeZoneRequested += (_, _) => OpenTimeZoneSettings();
             _dashboardSidebar.UserActivity += (_, _) => _adminSession?.RefreshSession();
 
             _apiConfigurationView.NavigationRequested += (_, e) => ShowAdminPage(e.RequestedPage);
             _apiConfigurationView.ExitRequested += (_, _) => ExitAdmin();
             _apiConfigurationView.ResetAppRequested += (_, _) => ResetApp();
-            _apiConfigurationView.SetTimeZoneRequested += (_, _) => OpenWindowsSettings("control.exe", "timedate.cpl,,1");
+            _apiConfigurationView.SetTimeZoneRequested += (_, _) => OpenTimeZoneSettings();
             _apiConfigurationView.UserActivity += (_, _) => _adminSession?.RefreshSession();
             _apiConfigurationView.ConfigurationSaved += (_, _) =>
             {
@@ -180,7 +180,6 @@ namespace NorviVik
             _responseHandler = new ResponseHandler(_clockingService, _config, new TranslationService(), new AudioService(), new VisualFeedbackService());
             _responseHandler.InitializeViews(_accessGrantedView, _accessDeniedView, _questionResponseView);
 
-            _startupView.UpdateClockModeFooterMessage(null);
             ShowView(_startupView);
 
             _startupView.UpdateConnectionStatus(await _fingerprintService.InitializeDeviceAsync());
@@ -532,6 +531,8 @@ namespace NorviVik
             ShowActivation();
         }
 
+        private void OpenTimeZoneSettings() => OpenWindowsSettings("control.exe", "timedate.cpl,,1");
+
         private void OpenWindowsSettings(string fileName, string arguments)
         {
             try
@@ -721,7 +722,9 @@ namespace NorviVik
 
             bool approved = prompt.ShowDialog() == true &&
                 passwordInput.Text == ServerConfigurationModel.LoadFromFile().CloseApplicationPassword;
-            _ = _logger.WarningAsync("Security", $"{title}: close password {(approved ? "approved" : "not approved")}");
+            _ = approved
+                ? _logger.InfoAsync("Security", $"{title}: close password approved")
+                : _logger.WarningAsync("Security", $"{title}: close password not approved");
             return approved;
         }
 
@@ -730,24 +733,31 @@ namespace NorviVik
         /// </summary>
         public bool TryAuthorizeWindowsSessionEnding()
         {
-            if (_closeAuthorized)
+            if (!_closeAuthorized && PromptForClosePassword("End Windows session"))
             {
-                return true;
+                _closeAuthorized = true;
             }
 
-            if (!PromptForClosePassword("Close BioGate"))
-            {
-                return false;
-            }
-
-            _closeAuthorized = true;
-            _restoreDesktopOnClose = true;
-            return true;
+            return _closeAuthorized;
         }
 
+        /// <summary>
+        /// Closing the window needs the close password unless the close was already authorized;
+        /// an approved close leaves the kiosk for the desktop.
+        /// </summary>
         private void MainWindow_Closing(object? sender, CancelEventArgs e)
         {
-            if (!TryAuthorizeWindowsSessionEnding())
+            if (_closeAuthorized)
+            {
+                return;
+            }
+
+            if (PromptForClosePassword("Close BioGate"))
+            {
+                _closeAuthorized = true;
+                _restoreDesktopOnClose = true;
+            }
+            else
             {
                 e.Cancel = true;
             }
