@@ -132,6 +132,57 @@ public sealed class LocalServicesTests : IDisposable
     }
 
     [Fact]
+    public void Language_EveryKeyTheKioskAsksForHasBothTextsWithTheSamePlaceholders()
+    {
+        string kioskFolder = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../001_NorviVik/src"));
+        var keys = Directory.GetFiles(kioskFolder, "*.cs", SearchOption.AllDirectories)
+            .SelectMany(file => System.Text.RegularExpressions.Regex.Matches(File.ReadAllText(file), @"LanguageService\.Get\(""(\w+)""\)"))
+            .Select(match => match.Groups[1].Value)
+            .ToHashSet();
+
+        try
+        {
+            foreach (string key in keys)
+            {
+                LanguageService.SetLanguage(AppLanguage.English);
+                string english = LanguageService.Get(key);
+                LanguageService.SetLanguage(AppLanguage.Yiddish);
+                string yiddish = LanguageService.Get(key);
+
+                // A key missing from both languages comes back as itself in both.
+                Assert.NotEqual(english, yiddish);
+                Assert.Equal(Placeholders(english), Placeholders(yiddish));
+            }
+        }
+        finally
+        {
+            LanguageService.SetLanguage(AppLanguage.English);
+        }
+
+        Assert.True(keys.Count > 100);
+
+        static string Placeholders(string text) =>
+            string.Join(",", System.Text.RegularExpressions.Regex.Matches(text, @"\{\d\}").Select(m => m.Value).Order());
+    }
+
+    [Fact]
+    public async Task WifiSetup_WithoutNetshFindsNoNetworksAndFailsWithAMessage()
+    {
+        var wifi = new WifiSetupService();
+        var secured = new WifiNetworkInfo { Ssid = "Office", Authentication = "WPA2-Personal", Encryption = "CCMP" };
+
+        List<WifiNetworkInfo> networks = await wifi.GetAvailableNetworksAsync();
+        WifiConnectResult noPassword = await wifi.ConnectToNetworkAsync(secured, string.Empty);
+        WifiConnectResult noNetsh = await wifi.ConnectToNetworkAsync(secured, "secret");
+
+        Assert.Empty(networks);
+        Assert.False(noPassword.IsSuccess);
+        Assert.Contains("password", noPassword.Message);
+        Assert.False(noNetsh.IsSuccess);
+        Assert.Contains("netsh is not available", noNetsh.Message);
+    }
+
+    [Fact]
     public void Activation_IsSavedAndLoadedAndOnlyThenCounts()
     {
         new ActivationConfigurationModel().SaveToFile();
