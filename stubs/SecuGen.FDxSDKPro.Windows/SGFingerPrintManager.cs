@@ -12,15 +12,16 @@ namespace SecuGen.FDxSDKPro.Windows;
 public enum SGFPMError
 {
     ERROR_NONE = 0,
-    ERROR_INVALID_PARAM = 3,
-    ERROR_DEVICE_NOT_FOUND = 6,
-    ERROR_WRONG_IMAGE = 57,
-    ERROR_NOT_OPEN = 100
+    ERROR_INVALID_PARAM = 1,
+    ERROR_DEVICE_NOT_FOUND = 2,
+    ERROR_WRONG_IMAGE = 3,
+    ERROR_NOT_OPEN = 4
 }
 
+/// <summary>Device models; AUTO is 0xFF as FingerprintService's comment gives it.</summary>
 public enum SGFPMDeviceName
 {
-    DEV_SG400 = 4,
+    DEV_SG400 = 1,
     DEV_AUTO = 0xFF
 }
 

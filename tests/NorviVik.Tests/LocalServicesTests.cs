@@ -67,13 +67,21 @@ public sealed class LocalServicesTests : IDisposable
         PlaceFinger("faint", 120, 140);
         FingerprintCaptureResult lowQuality = await CaptureAsync();
         FingerprintCaptureResult timeout = await CaptureAsync();
-        Environment.SetEnvironmentVariable(SGFingerPrintManager.ImageFolderVariable, Path.Combine(_scannerFolder, "unplugged"));
+        string pluggedIn = Directory.CreateDirectory(Path.Combine(_scannerFolder, "usb")).FullName;
+        Environment.SetEnvironmentVariable(SGFingerPrintManager.ImageFolderVariable, pluggedIn);
+        using var scanner = new FingerprintService(new AppConfiguration { FingerprintCaptureTimeoutMs = 5000 });
+        await scanner.InitializeDeviceAsync();
+        Task<FingerprintCaptureResult> unplugging = scanner.CaptureFingerprintAsync();
+        Directory.Delete(pluggedIn);
+        FingerprintCaptureResult unplugged = await unplugging;
         FingerprintCaptureResult noDevice = await CaptureAsync();
 
         Assert.False(lowQuality.IsSuccessful);
         Assert.Contains("quality too low", lowQuality.ErrorMessage);
         Assert.False(lowQuality.IsTimeout);
         Assert.True(timeout.IsTimeout);
+        Assert.True(unplugged.IsHardwareDisconnection);
+        Assert.False(scanner.IsDeviceConnected());
         Assert.False(noDevice.IsSuccessful);
         Assert.Contains("Scanner not connected", noDevice.ErrorMessage);
     }
