@@ -27,7 +27,6 @@ public enum SGFPMDeviceName
 
 public enum SGFPMTemplateFormat
 {
-    ANSI378,
     ISO19794
 }
 
@@ -109,10 +108,8 @@ public class SGFingerPrintManager : IDisposable
         return (int)SGFPMError.ERROR_NONE;
     }
 
-    public int SetTemplateFormat(SGFPMTemplateFormat format)
-    {
-        return format == SGFPMTemplateFormat.ISO19794 ? (int)SGFPMError.ERROR_NONE : (int)SGFPMError.ERROR_INVALID_PARAM;
-    }
+    /// <summary>Templates are always ISO 19794-2 style records.</summary>
+    public int SetTemplateFormat(SGFPMTemplateFormat format) => (int)SGFPMError.ERROR_NONE;
 
     /// <summary>Header (24) + finger view header (4) + minutiae (6 each) + extended length (2).</summary>
     public int GetMaxTemplateSize(ref int size)

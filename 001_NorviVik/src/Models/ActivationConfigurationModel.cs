@@ -29,8 +29,6 @@ namespace NorviVik.Models
         /// </summary>
         public string TimeZoneId { get; set; } = string.Empty;
 
-        public DateTime? ActivatedAt { get; set; }
-
         /// <summary>
         /// Outcome of the last device command, kept until the backend has received it
         /// </summary>
@@ -104,7 +102,6 @@ namespace NorviVik.Models
             DeviceUniqueId = deviceUniqueId;
             DeviceRegisteredAt = DateTime.Now;
             TimeZoneId = timeZoneId;
-            ActivatedAt = DateTime.Now;
             return SaveToFile();
         }
 

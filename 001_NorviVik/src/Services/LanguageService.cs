@@ -20,8 +20,6 @@ namespace NorviVik.Services
         /// </summary>
         public static event EventHandler? LanguageChanged;
 
-        public static AppLanguage CurrentLanguage => _currentLanguage;
-
         public static bool IsYiddish => _currentLanguage == AppLanguage.Yiddish;
 
         /// <summary>
