@@ -22,6 +22,19 @@ namespace NorviVik
         private static bool _isRestartingAfterUnexpectedExit;
 
         /// <summary>
+        /// True once App shuts itself down; MainWindow then closes with no close password and
+        /// starts no replacement copy.
+        /// </summary>
+        public static bool IsShutdownByApp { get; private set; }
+
+        // Every Shutdown() call in App goes through here; MainWindow's handoffs call the base one.
+        private new void Shutdown()
+        {
+            IsShutdownByApp = true;
+            base.Shutdown();
+        }
+
+        /// <summary>
         /// OnStartup is async void, so everything after the first await runs later on the UI
         /// thread. The global handlers are registered only after logging setup completes, so an
         /// exception thrown before that point is not seen by them.

@@ -113,6 +113,11 @@ namespace NorviVik
 
         private async void MainWindow_Loaded(object sender, RoutedEventArgs e)
         {
+            if (App.IsShutdownByApp)
+            {
+                return;
+            }
+
             if (ActivationConfigurationModel.LoadFromFile().CheckIsActivated())
             {
                 await StartClockingAsync();
@@ -281,11 +286,12 @@ namespace NorviVik
         }
 
         /// <summary>
-        /// Keeps the scanner's USB link awake and notices a removed or re-plugged scanner.
+        /// Keeps the scanner's USB link awake and notices a removed or re-plugged scanner. Skipped
+        /// while a capture waits for a finger, so the device is never used twice at once.
         /// </summary>
         private async Task CheckScannerAsync()
         {
-            if (_fingerprintService == null)
+            if (_fingerprintService == null || !_captureTask.IsCompleted)
             {
                 return;
             }
@@ -470,7 +476,9 @@ namespace NorviVik
             for (int scanNumber = 1; scanNumber <= 3; scanNumber++)
             {
                 _enrollmentView.PrepareForScan(scanNumber);
-                FingerprintCaptureResult scan = await _fingerprintService.CaptureFingerprintAsync(enrollmentCts.Token);
+                Task<FingerprintCaptureResult> scanTask = _fingerprintService.CaptureFingerprintAsync(enrollmentCts.Token);
+                _captureTask = scanTask;
+                FingerprintCaptureResult scan = await scanTask;
                 if (scan.IsCancelled || enrollmentCts.IsCancellationRequested)
                 {
                     return;
@@ -747,7 +755,7 @@ namespace NorviVik
         /// </summary>
         private void MainWindow_Closing(object? sender, CancelEventArgs e)
         {
-            if (_closeAuthorized)
+            if (_closeAuthorized || App.IsShutdownByApp)
             {
                 return;
             }
@@ -767,7 +775,7 @@ namespace NorviVik
         {
             StopClocking();
 
-            if (!_closeAuthorized)
+            if (!_closeAuthorized && !App.IsShutdownByApp)
             {
                 App.TryRestartAfterUnexpectedExit();
                 return;
