@@ -5,13 +5,17 @@ namespace NorviVik.Controls
 {
     /// <summary>
     /// On-screen keyboard for touch kiosks: digits when IsNumericOnly is set, letters otherwise,
-    /// with backspace and Done. Keys type into TargetTextBox at its caret.
+    /// with backspace and Done. Keys type into TargetTextBox at its caret. On the letter layout,
+    /// Shift makes the next character a capital, or the symbol above a digit on a US keyboard.
     /// </summary>
     public partial class VirtualKeyboardControl : UserControl
     {
         private const string Backspace = "⌫";
         private const string Done = "Done";
         private const string Space = "Space";
+        private const string Shift = "⇧";
+        private const string Digits = "1234567890";
+        private const string ShiftedDigits = "!@#$%^&*()";
 
         private static readonly string[][] NumericRows =
         [
@@ -27,10 +31,11 @@ namespace NorviVik.Controls
             ["q", "w", "e", "r", "t", "y", "u", "i", "o", "p"],
             ["a", "s", "d", "f", "g", "h", "j", "k", "l", ":"],
             ["z", "x", "c", "v", "b", "n", "m", ".", "/", "-"],
-            ["_", "@", Space, Backspace, Done]
+            [Shift, "_", "@", Space, Backspace, Done]
         ];
 
         private bool _isNumericOnly;
+        private bool _isShifted;
 
         /// <summary>
         /// Raised when the Done key is pressed
@@ -83,7 +88,7 @@ namespace NorviVik.Controls
                     // Keys never take focus, so the target text box keeps its caret.
                     var button = new Button
                     {
-                        Content = key,
+                        Content = Shifted(key),
                         Focusable = false,
                         MinWidth = key == Space ? 240 : 64,
                         Height = 56,
@@ -111,10 +116,28 @@ namespace NorviVik.Controls
                 case Space:
                     Type(' ');
                     break;
+                case Shift:
+                    _isShifted = !_isShifted;
+                    BuildKeys();
+                    break;
                 default:
-                    Type(key[0]);
+                    Type(Shifted(key)[0]);
                     break;
             }
+        }
+
+        /// <summary>
+        /// What a key types: itself, or with Shift on a letter layout its capital or digit symbol.
+        /// </summary>
+        private string Shifted(string key)
+        {
+            if (!_isShifted || _isNumericOnly || key.Length != 1)
+            {
+                return key;
+            }
+
+            int digit = Digits.IndexOf(key[0]);
+            return digit >= 0 ? ShiftedDigits[digit].ToString() : key.ToUpperInvariant();
         }
 
         private void Type(char character)
@@ -127,6 +150,12 @@ namespace NorviVik.Controls
             var start = TargetTextBox.SelectionStart;
             TargetTextBox.Text = TargetTextBox.Text.Remove(start, TargetTextBox.SelectionLength).Insert(start, character.ToString());
             TargetTextBox.CaretIndex = start + 1;
+
+            if (_isShifted)
+            {
+                _isShifted = false;
+                BuildKeys();
+            }
         }
 
         private void DeleteBeforeCaret()
