@@ -45,6 +45,13 @@ namespace NorviVik
 
             _applicationStartTime = DateTime.Now;
 
+            // TryRestartApplication hands its count to the new copy, so a restart loop is seen
+            // across processes.
+            if (e.Args.Length == 2 && e.Args[0] == "--restart-count")
+            {
+                int.TryParse(e.Args[1], out _restartCount);
+            }
+
             LanguageService.Initialize();
             LanguageService.LoadPreference();
 
@@ -104,11 +111,11 @@ namespace NorviVik
             }
         }
 
-        protected override async void OnExit(ExitEventArgs e)
+        protected override void OnExit(ExitEventArgs e)
         {
             if (_logger != null)
             {
-                await _logger.LogApplicationShutdownAsync();
+                _logger.LogApplicationShutdownAsync().Wait();
                 _logger.Dispose();
             }
 
@@ -157,21 +164,25 @@ namespace NorviVik
             TaskScheduler.UnobservedTaskException += OnTaskSchedulerUnobservedTaskException;
         }
 
-        private async void OnDispatcherUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs e)
+        private void OnDispatcherUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs e)
         {
-            // log the unhandled exception from ui thread
+            // log the unhandled exception from ui thread; waited on, so Handled is set before
+            // the dispatcher reads it
             if (_logger != null)
             {
-                await _logger.FatalAsync("Application", $"Unhandled UI thread exception: {e.Exception.Message}", e.Exception);
+                _logger.FatalAsync("Application", $"Unhandled UI thread exception: {e.Exception.Message}", e.Exception).Wait();
             }
 
             // check if this is a critical exception that should prevent normal shutdown
             if (IsCriticalException(e.Exception))
             {
-                // The null-coalescing to a completed task lets this await run even when no logger
+                // The null-coalescing to a completed task lets this wait run even when no logger
                 // exists.
-                await (_logger?.ErrorAsync("Application", "Critical exception detected - attempting automatic restart") ?? Task.CompletedTask);
+                (_logger?.ErrorAsync("Application", "Critical exception detected - attempting automatic restart") ?? Task.CompletedTask).Wait();
                 HandleCriticalError(e.Exception, "Critical UI thread exception");
+                // The restart path has already shut this copy down; an unhandled exception would
+                // reach OnAppDomainUnhandledException and restart a second time.
+                e.Handled = true;
             }
             else
             {
@@ -183,13 +194,11 @@ namespace NorviVik
                     MessageBoxImage.Error);
                 
                 // Marking the exception handled keeps the dispatcher and the application running.
-                // The critical branch leaves Handled false and goes through the restart path
-                // instead.
                 e.Handled = true; // prevent application crash
             }
         }
 
-        private async void OnAppDomainUnhandledException(object sender, System.UnhandledExceptionEventArgs e)
+        private void OnAppDomainUnhandledException(object sender, System.UnhandledExceptionEventArgs e)
         {
             var exceptionObject = e.ExceptionObject;
             // ExceptionObject may be a non-Exception object. In that case nothing is logged and no
@@ -198,12 +207,14 @@ namespace NorviVik
             {
                 if (_logger != null)
                 {
-                    await _logger.FatalAsync("Application", $"Unhandled background thread exception: {ex.Message}", ex);
-                    await _logger.ErrorAsync("Application", "Background thread exception detected - attempting automatic restart");
+                    // Waited on: the runtime ends the process once this handler returns.
+                    _logger.FatalAsync("Application", $"Unhandled background thread exception: {ex.Message}", ex).Wait();
+                    _logger.ErrorAsync("Application", "Background thread exception detected - attempting automatic restart").Wait();
                 }
 
-                // handle background thread exceptions
-                HandleCriticalError(ex, "Critical background thread exception");
+                // handle background thread exceptions on the UI thread, which owns the mutex,
+                // the message boxes and Shutdown
+                Dispatcher.Invoke(() => HandleCriticalError(ex, "Critical background thread exception"));
             }
         }
 
@@ -321,6 +332,7 @@ namespace NorviVik
                 var startInfo = new ProcessStartInfo
                 {
                     FileName = executablePath,
+                    Arguments = $"--restart-count {_restartCount}",
                     UseShellExecute = true,
                     WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory
                 };

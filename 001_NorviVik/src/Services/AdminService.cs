@@ -511,7 +511,7 @@ namespace NorviVik.Services
                 await _logger.InfoAsync("AdminService", $"Testing connection to: {_serverConfig.BaseApiUrl}");
 
                 // Only wait for the response headers, not the body
-                var response = await _httpClient.GetAsync(_serverConfig.BaseApiUrl, HttpCompletionOption.ResponseHeadersRead);
+                using var response = await _httpClient.GetAsync(_serverConfig.BaseApiUrl, HttpCompletionOption.ResponseHeadersRead);
 
                 bool success = response.IsSuccessStatusCode;
                 _serverConfig.LastConnectionTestSucceeded = success;

@@ -474,7 +474,7 @@ public sealed class AppUpdateService
         startInfo.ArgumentList.Add("--wait-seconds");
         startInfo.ArgumentList.Add("120");
 
-        var process = Process.Start(startInfo);
+        using var process = Process.Start(startInfo);
         if (process is null)
         {
             throw new InvalidOperationException("Failed to start the updater process.");
@@ -514,7 +514,7 @@ public sealed class AppUpdateService
         startInfo.ArgumentList.Add("--wait-seconds");
         startInfo.ArgumentList.Add("120");
 
-        var process = Process.Start(startInfo);
+        using var process = Process.Start(startInfo);
         if (process is null)
         {
             throw new InvalidOperationException("Failed to start the restart handoff process.");

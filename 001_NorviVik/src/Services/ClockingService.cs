@@ -664,7 +664,7 @@ namespace NorviVik.Services
                     {
                         try
                         {
-                            var errJson = System.Text.Json.JsonDocument.Parse(responseBody);
+                            using var errJson = System.Text.Json.JsonDocument.Parse(responseBody);
                             if (errJson.RootElement.TryGetProperty("message", out var msgProp) &&
                                 !string.IsNullOrWhiteSpace(msgProp.GetString()))
                             {

@@ -123,12 +123,13 @@ namespace NorviVik.Services
             _currentLogFilePath = Path.Combine(_logDirectory, fileName);
 
             // The path and date fields are set before the lock is taken, so a concurrent writer
-            // may already append to the new path before its header exists. append: false would
-            // overwrite a file with the same second-level name.
+            // may already have appended to the new path and left it read-only; the header is
+            // then appended after that entry instead of overwriting it.
             await _writeLock.WaitAsync().ConfigureAwait(false);
             try
             {
-                using (var writer = new StreamWriter(_currentLogFilePath, append: false, encoding: Encoding.UTF8))
+                SetFileReadOnly(_currentLogFilePath, false);
+                using (var writer = new StreamWriter(_currentLogFilePath, append: true, encoding: Encoding.UTF8))
                 {
                     await writer.WriteLineAsync("================================================================================").ConfigureAwait(false);
                     await writer.WriteLineAsync("AldeRo BioGate - Biometric Authentication Kiosk").ConfigureAwait(false);
@@ -420,7 +421,12 @@ namespace NorviVik.Services
                 foreach (var file in files)
                 {
                     builder.AppendLine($"===== {Path.GetFileName(file)} =====");
-                    builder.AppendLine(File.ReadAllText(file));
+                    // Shared for writing, so a log write in progress neither fails this read
+                    // nor is refused while it runs.
+                    using (var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                    {
+                        builder.AppendLine(reader.ReadToEnd());
+                    }
                     builder.AppendLine();
                 }
 

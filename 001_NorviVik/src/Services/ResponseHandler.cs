@@ -298,7 +298,7 @@ namespace NorviVik.Services
                     // The signed URL expects the button's own text as the answer, not its number.
                     var buttonText = selectedButton switch
                     {
-                        1 => question.ButtonText1,
+                        1 => button1Text,
                         2 => question.ButtonText2,
                         3 => question.ButtonText3,
                         _ => null
@@ -369,7 +369,8 @@ namespace NorviVik.Services
             // Collapse multiple newlines to at most 2
             normalized = Regex.Replace(normalized, @"\n{3,}", "\n\n");
 
-            return normalized.Trim();
+            // Markup or entities alone leave nothing to show, which is blank input too.
+            return string.IsNullOrWhiteSpace(normalized) ? null : normalized.Trim();
         }
     }
 }

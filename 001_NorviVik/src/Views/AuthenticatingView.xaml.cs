@@ -24,11 +24,11 @@ namespace NorviVik.Views
             // This handler is never removed, so the static event keeps every created view alive
             // for the life of the application.
             LanguageService.LanguageChanged += (_, _) => ApplyLanguage();
+            ApplyLanguage();
         }
 
         /// <summary>
-        /// Called only when the language changes; until then the text comes from the markup and the
-        /// footer stays blank.
+        /// Called when the view is built and again whenever the language changes.
         /// </summary>
         private void ApplyLanguage()
         {

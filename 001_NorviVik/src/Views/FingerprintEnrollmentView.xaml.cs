@@ -51,6 +51,9 @@ public partial class FingerprintEnrollmentView : UserControl
         // Find Cancel label within the button's template
         if (CancelButton.Template != null)
         {
+            // The template is built only on first layout, so a view that is not shown yet has
+            // no label to find without this.
+            CancelButton.ApplyTemplate();
             var cancelLabel = CancelButton.Template.FindName("CancelLabelText", CancelButton) as TextBlock;
             if (cancelLabel != null)
                 cancelLabel.Text = NorviVik.Services.LanguageService.Get("Cancel");
