@@ -133,7 +133,9 @@ internal static class Program
                 return Fail(8, "Failed to relaunch the kiosk application.", logPath, resultPath, applicationPath, restartArguments, parentExited, commandName);
             }
 
-            WriteLog(logPath, $"Kiosk relaunched. PID: {restartedProcess.Id}");
+            // From here on the kiosk runs, so a failed log or result write must not reach the
+            // outer catch, whose recovery would start a second kiosk.
+            WriteLogSafely(logPath, $"Kiosk relaunched. PID: {restartedProcess.Id}");
 
             // A true return means the kiosk exited within 10 seconds (10 * 1000 ms), which counts
             // as a failed start even when its exit code is 0.
@@ -163,8 +165,8 @@ internal static class Program
                 ? $"The kiosk restarted and remained running through the startup health check."
                 : $"Installer completed and the kiosk remained running through the startup health check.";
 
-            WriteResult(resultPath, commandName, "success", successMessage, 0);
-            WriteLog(logPath, restartOnly ? "Application restart completed successfully." : "Update completed successfully.");
+            WriteResultSafely(resultPath, commandName, "success", successMessage, 0, logPath);
+            WriteLogSafely(logPath, restartOnly ? "Application restart completed successfully." : "Update completed successfully.");
             return 0;
         }
         catch (Exception ex)

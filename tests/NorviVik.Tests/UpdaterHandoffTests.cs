@@ -81,6 +81,15 @@ public sealed class UpdaterHandoffTests : IDisposable
         Assert.Equal(0, exitCode);
         Assert.Equal("args:", File.ReadAllText(KioskMarker).Trim());
         Assert.Equal(("restart_app", "success", 0), ReadResult());
+
+        // A relaunched kiosk that blocks the result file: the handoff still succeeded, and no
+        // second kiosk is started beside it.
+        string launches = Path.Combine(_folder, "launches.txt");
+        string blockingKiosk = WriteScript("blocking-kiosk.sh",
+            $"echo launched >> '{launches}'\nrm -f '{ResultPath}'\nmkdir -p '{ResultPath}'\nsleep 15");
+
+        Assert.Equal(0, RunUpdater("--restart-only", "--application-path", blockingKiosk));
+        Assert.Single(File.ReadAllLines(launches));
     }
 
     [Fact]
