@@ -142,7 +142,7 @@ public sealed class LocalServicesTests : IDisposable
     [Fact]
     public void Language_EveryKeyTheKioskAsksForHasBothTextsWithTheSamePlaceholders()
     {
-        string kioskFolder = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../001_NorviVik/src"));
+        string kioskFolder = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../src/NorviVik"));
         var keys = Directory.GetFiles(kioskFolder, "*.cs", SearchOption.AllDirectories)
             .SelectMany(file => System.Text.RegularExpressions.Regex.Matches(File.ReadAllText(file), @"LanguageService\.Get\(""(\w+)""\)"))
             .Select(match => match.Groups[1].Value)
