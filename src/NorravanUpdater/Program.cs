@@ -162,8 +162,8 @@ internal static class Program
             restartedProcess.Dispose();
 
             string successMessage = restartOnly
-                ? $"The kiosk restarted and remained running through the startup health check."
-                : $"Installer completed and the kiosk remained running through the startup health check.";
+                ? "The kiosk restarted and remained running through the startup health check."
+                : "Installer completed and the kiosk remained running through the startup health check.";
 
             WriteResultSafely(resultPath, commandName, "success", successMessage, 0, logPath);
             WriteLogSafely(logPath, restartOnly ? "Application restart completed successfully." : "Update completed successfully.");

@@ -200,10 +200,9 @@ namespace NorviVik
 
         private void OnAppDomainUnhandledException(object sender, System.UnhandledExceptionEventArgs e)
         {
-            var exceptionObject = e.ExceptionObject;
             // ExceptionObject may be a non-Exception object. In that case nothing is logged and no
             // restart is attempted.
-            if (exceptionObject is Exception ex)
+            if (e.ExceptionObject is Exception ex)
             {
                 if (_logger != null)
                 {

@@ -7,7 +7,7 @@ using NorviVik.Services;
 namespace NorviVik.Controls
 {
     /// <summary>
-    /// Sidebar navigation control for Admin Panel (3rd Window)
+    /// Sidebar navigation control for Admin Panel
     /// </summary>
     public partial class AdminSidebarControl : UserControl
     {

@@ -23,7 +23,7 @@ namespace NorviVik.Services
         {
             _logger = LoggerService.Instance;
             
-            // ✅ Load configuration from settings file
+            // Load configuration from settings file
             _serverConfig = ServerConfigurationModel.LoadFromFile();
             
             // Override organization PIN if provided directly
@@ -274,7 +274,7 @@ namespace NorviVik.Services
 
                         if (!string.IsNullOrWhiteSpace(serverError))
                         {
-                            // ✅ Detect "person already registered" error and surface a clear, actionable message
+                            // Detect "person already registered" error and surface a clear, actionable message
                             if (serverError.Contains("already registered", StringComparison.OrdinalIgnoreCase))
                             {
                                 failureMessage = "This person already has fingerprints registered on the server (possibly from a different device). " +

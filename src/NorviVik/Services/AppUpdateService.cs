@@ -113,7 +113,7 @@ public sealed class AppUpdateService
             }
 
             var version = GetStringFromJson(root, "version", "latest_version", "app_version", "current_version");
-            var installerUrl = GetStringFromJson(root, "installer_url", "installerUrl", "download_url", "downloadUrl", "downloadUrl");
+            var installerUrl = GetStringFromJson(root, "installer_url", "installerUrl", "download_url", "downloadUrl");
             var forceUpdate = GetBoolFromJson(root, "force_update", "forceUpdate", "mandatory_update");
             var forceUpdateMessage = GetStringFromJson(root, "force_update_message", "forceUpdateMessage", "update_message");
 

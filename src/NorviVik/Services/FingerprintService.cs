@@ -73,7 +73,7 @@ namespace NorviVik.Services
 
                 // An enumeration that succeeds can still find zero devices, so this count is
                 // checked on its own.
-                int numDevices = (int)_fingerprintManager.NumberOfDevice;
+                int numDevices = _fingerprintManager.NumberOfDevice;
                 if (numDevices == 0)
                 {
                     await _logger.WarningAsync("Scanner", "No SecuGen fingerprint scanners detected. Please connect a scanner.");

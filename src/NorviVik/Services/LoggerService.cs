@@ -457,17 +457,17 @@ namespace NorviVik.Services
                     return;
                 }
 
-                var fileInfo = File.GetAttributes(filePath);
+                var attributes = File.GetAttributes(filePath);
                 if (isReadOnly)
                 {
-                    fileInfo |= FileAttributes.ReadOnly;
+                    attributes |= FileAttributes.ReadOnly;
                 }
                 else
                 {
-                    fileInfo &= ~FileAttributes.ReadOnly;
+                    attributes &= ~FileAttributes.ReadOnly;
                 }
 
-                File.SetAttributes(filePath, fileInfo);
+                File.SetAttributes(filePath, attributes);
             }
             catch (Exception)
             {

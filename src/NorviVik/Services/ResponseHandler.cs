@@ -121,10 +121,7 @@ namespace NorviVik.Services
                 {
                     // With no audio service the tone step is skipped but the flow continues; the
                     // haptic then also does nothing.
-                    var audioTask = _audioService?.PlayAccessGrantedToneAsync() ?? Task.CompletedTask;
-                    
-                    // Wait for audio to complete
-                    await audioTask;
+                    await (_audioService?.PlayAccessGrantedToneAsync() ?? Task.CompletedTask);
 
                     // Trigger haptic once the tone has finished
                     _audioService?.TriggerAccessGrantedHaptic();
@@ -174,10 +171,7 @@ namespace NorviVik.Services
                 // Play access denied tone and haptic feedback
                 try
                 {
-                    var audioTask = _audioService?.PlayAccessDeniedToneAsync() ?? Task.CompletedTask;
-                    
-                    // Wait for audio to complete
-                    await audioTask;
+                    await (_audioService?.PlayAccessDeniedToneAsync() ?? Task.CompletedTask);
 
                     // Trigger haptic once the tone has finished
                     _audioService?.TriggerAccessDeniedHaptic();

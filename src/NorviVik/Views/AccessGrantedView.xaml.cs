@@ -87,7 +87,7 @@ namespace NorviVik.Views
                 SuccessMessageText.Text = LanguageService.Get("AuthSuccessful");
             }
             
-            TimestampText.Text = $"{string.Format(LanguageService.Get("AuthenticatedAtFormat"), currentTime, currentDate)}";
+            TimestampText.Text = string.Format(LanguageService.Get("AuthenticatedAtFormat"), currentTime, currentDate);
             
             // Set AutomationProperties for screen readers
             AutomationProperties.SetName(this, $"Access Granted - {SuccessMessageText.Text} - {TimestampText.Text}");

@@ -465,11 +465,9 @@ namespace NorviVik.Views
                 var requestUrl = serverConfig.BuildFullUrl(serverConfig.ScheduleEndpoint);
                 // When HttpClient's timeout expires it throws TaskCanceledException. That is
                 // caught below and reported as a connectivity failure.
-                var timeoutSeconds = 5;
-
                 using var client = new HttpClient
                 {
-                    Timeout = TimeSpan.FromSeconds(timeoutSeconds)
+                    Timeout = TimeSpan.FromSeconds(5)
                 };
 
                 // Only the status code matters, so the call returns after the headers and never
@@ -683,7 +681,7 @@ namespace NorviVik.Views
             {
                 VerifyButton.Focus();
             }
-            LoggerService.Instance.DebugAsync("Activation", "Validation error: " + message).ConfigureAwait(false);
+            _ = LoggerService.Instance.DebugAsync("Activation", "Validation error: " + message);
         }
 
         /// <summary>

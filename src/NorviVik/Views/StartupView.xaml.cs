@@ -33,10 +33,10 @@ namespace NorviVik.Views
         private bool _currentModeIsClockIn = true;
         private bool _isOfflineWarningVisible = false;
         private string? _pausedConnectionMessage = null;
-/// <summary>
-/// Empty means no schedule has been shown yet; ApplyLanguage relies on this.
-/// </summary>
-private string _lastScheduleText = "";
+        /// <summary>
+        /// Empty means no schedule has been shown yet; ApplyLanguage relies on this.
+        /// </summary>
+        private string _lastScheduleText = "";
         private bool _lastScheduleIsActive = true;
         private string _lastHomeMessage = string.Empty;
         private int _hiddenWindowsToolsTapCount = 0;
@@ -241,11 +241,12 @@ private string _lastScheduleText = "";
                 HideWaitingForScan();
             }
         }
-/// <summary>
-/// Leaving the paused state clears the stored paused message and hides the Wi-Fi button. Callers
-/// that need the button, such as the offline state, must show it afterwards.
-/// </summary>
-private void SetPausedVisualState(bool isPaused)
+
+        /// <summary>
+        /// Leaving the paused state clears the stored paused message and hides the Wi-Fi button.
+        /// Callers that need the button, such as the offline state, must show it afterwards.
+        /// </summary>
+        private void SetPausedVisualState(bool isPaused)
         {
             _isInteractionPaused = isPaused;
 
@@ -432,7 +433,7 @@ private void SetPausedVisualState(bool isPaused)
                 // When disconnected and a name is known, only the bare name is shown, with no
                 // status word.
                 ConnectionText.Text = !string.IsNullOrEmpty(deviceName)
-                    ? $"{deviceName}"
+                    ? deviceName
                     : LanguageService.Get("ScannerNotConnectedBase");
             }
         }
